@@ -352,7 +352,7 @@ namespace Live2D.Cubism.Framework.Expression
                             );
                             break;
 
-                        case CubismParameterBlendMode.Overwrite:
+                        case CubismParameterBlendMode.Override:
                             playingExpression.Destinations[j].OverrideValue(
                                 playingExpression.Destinations[j].Value * (1f - playingExpression.FadeWeight) +
                                 playingExpression.Value[j] * playingExpression.FadeInWeight
@@ -556,7 +556,7 @@ namespace Live2D.Cubism.Framework.Expression
                         sourceMultiplyValue = targetValue;
                         sourceOverwriteValue = overwriteValue;
                         break;
-                    case CubismParameterBlendMode.Overwrite:
+                    case CubismParameterBlendMode.Override:
                         sourceAdditiveValue = DefaultAdditiveValue;
                         sourceMultiplyValue = 1.0f;
                         sourceOverwriteValue = targetValue;
