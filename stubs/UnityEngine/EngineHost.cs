@@ -218,7 +218,7 @@ namespace UnityEngine
         static void CopyFields(object from, object to, Dictionary<Object, Object> map)
         {
             foreach (var f in SerializedFields(from.GetType())) f.SetValue(to, CloneValue(f.GetValue(from), map, false));
-            if (from is Object o) ((Object)to).name = o.name;
+            if (from is Object o && !(o is Component)) ((Object)to).name = o.name;
         }
 
         internal static object CloneValue(object value, Dictionary<Object, Object> map, bool top)

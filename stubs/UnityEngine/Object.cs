@@ -15,7 +15,13 @@ namespace UnityEngine
     {
         internal bool destroyed;
         internal bool pendingDestroy;
-        public string name { get; set; } = "";
+        internal string nameValue = "";
+        /// <summary>A component's name is its GameObject's, as in Unity.</summary>
+        public string name
+        {
+            get => this is Component c && c.gameObjectValue != null ? c.gameObjectValue.nameValue : nameValue;
+            set { if (this is Component c && c.gameObjectValue != null) c.gameObjectValue.nameValue = value; else nameValue = value; }
+        }
         public HideFlags hideFlags { get; set; }
 
         internal bool IsAlive => !destroyed;
@@ -104,7 +110,7 @@ namespace UnityEngine
             Attach(transform);
         }
 
-        internal void Attach(Component c) { c.gameObjectValue = this; components.Add(c); c.name = name; }
+        internal void Attach(Component c) { c.gameObjectValue = this; components.Add(c); }
 
         public GameObject gameObject => this;
         public Transform transform => (Transform)components[0];
@@ -133,7 +139,6 @@ namespace UnityEngine
                 rt.CopyFrom(old);
                 components[0] = rt;
                 rt.gameObjectValue = this;
-                rt.name = name;
                 old.destroyed = true;
                 return rt;
             }
