@@ -18,6 +18,8 @@ public static class Program
         EngineHost.Step(Frame);
         Run(scene, 2);
 
+        Console.WriteLine("== before any press");
+        Report(scene);
         Vector2 head = scene.ScreenPointOf("HeadTouch");
         Console.WriteLine($"== press on HeadTouch at {head}");
         Press(scene, head, true, 1);
@@ -29,6 +31,24 @@ public static class Program
         Console.WriteLine("== release");
         Press(scene, head + new Vector2(240f, 120f), false, 40);
         Report(scene);
+
+        Vector2 body = scene.ScreenPointOf("BodyTouch");
+        Console.WriteLine($"== press on BodyTouch at {body} and drag 150 px down: its override writes ParamCheek");
+        Press(scene, body, true, 1);
+        for (int i = 1; i <= 10; i++) Press(scene, body - new Vector2(0f, 15f * i), true, 1);
+        Press(scene, body - new Vector2(0f, 150f), true, 20);
+        Report(scene);
+        Console.WriteLine("== release");
+        Press(scene, body - new Vector2(0f, 150f), false, 40);
+        Report(scene);
+
+        Console.WriteLine("== click on empty space, then on HeadTouch");
+        Press(scene, new Vector2(100f, 100f), true, 1);
+        Press(scene, new Vector2(100f, 100f), false, 1);
+        Press(scene, head, true, 1);
+        Press(scene, head, false, 1);
+        Console.WriteLine("== what OnGUI drew in the last frame");
+        foreach (var d in GUI.drawn) if (d.kind == "Label") Console.WriteLine($"   label at {d.rect}: {d.content}");
     }
 
     static void Press(DemoScene scene, Vector2 position, bool down, int frames)
@@ -46,6 +66,8 @@ public static class Program
     {
         var drag = scene.Circle.GetComponent<DragScreenToParam>();
         Console.WriteLine($"   active part: {drag.ActiveDrawableName ?? "(none)"}  look position: {drag.GetPosition()}");
+        var overrider = scene.Controller.CurrentModel.GetComponent<LastParameterOverrider>();
+        if (overrider != null) Console.WriteLine($"   drag override weight: {overrider.ContinuousWeight:F3}");
         foreach (var id in new[] { "ParamAngleX", "ParamAngleY", "ParamBodyAngleX", "ParamCheek" })
             Console.WriteLine($"   {id} = {scene.Parameter(id).Value:F3}");
     }

@@ -24,7 +24,7 @@ namespace UnityEngine
         /// <summary>Host side: clears the scene, time, input, screen and resources, as a fresh play session.</summary>
         public static void Reset()
         {
-            foreach (var r in roots.ToArray()) MarkDestroyed(r);
+            foreach (var r in roots.ToArray()) DestroyNow(r);
             foreach (var o in resources.Values) o.destroyed = true;
             roots.Clear(); pendingDestroys.Clear(); coroutines.Clear(); resources.Clear();
             Time.Reset(); Input.Reset(); GUI.drawn.Clear(); Gizmos.drawn.Clear();
