@@ -42,6 +42,23 @@ public static class Program
         Press(scene, body - new Vector2(0f, 150f), false, 40);
         Report(scene);
 
+        Console.WriteLine("== rub HeadTouch up and down: drag voices and effects");
+        Press(scene, head, true, 1);
+        for (int round = 0; round < 3; round++)
+        {
+            for (int i = 1; i <= 6; i++) Press(scene, head + new Vector2(0f, 20f * i), true, 1);
+            Press(scene, head + new Vector2(0f, 120f), true, 40);
+            for (int i = 5; i >= 0; i--) Press(scene, head + new Vector2(0f, 20f * i), true, 1);
+            Press(scene, head, true, 40);
+        }
+        Press(scene, head, false, 1);
+        ReportSounds(scene);
+
+        Console.WriteLine("== the model's motion raises the event 'Greeting' (as Unity delivers animation events)");
+        scene.Controller.GetCurrentModelAnimator().gameObject.SendMessage(MotionEventSoundReceiver.EventMethodName, "Greeting");
+        Run(scene, 40);
+        ReportSounds(scene);
+
         Console.WriteLine("== click on empty space, then on HeadTouch");
         Press(scene, new Vector2(100f, 100f), true, 1);
         Press(scene, new Vector2(100f, 100f), false, 1);
@@ -60,6 +77,14 @@ public static class Program
     static void Run(DemoScene scene, int frames)
     {
         for (int i = 0; i < frames; i++) EngineHost.Step(Frame);
+    }
+
+    static void ReportSounds(DemoScene scene)
+    {
+        var sources = scene.Audio.GetComponents<AudioSource>();
+        Console.WriteLine($"   voice source played: {string.Join(", ", sources[0].played.ConvertAll(c => c.name))}");
+        Console.WriteLine($"   effect source played: {string.Join(", ", sources[1].played.ConvertAll(c => c.name))}");
+        Console.WriteLine($"   lean drag source played: {string.Join(", ", scene.LeanAudio.GetComponent<AudioSource>().played.ConvertAll(c => c.name))}");
     }
 
     static void Report(DemoScene scene)
