@@ -64,6 +64,20 @@ public static class Program
         Press(scene, new Vector2(100f, 100f), false, 1);
         Press(scene, head, true, 1);
         Press(scene, head, false, 1);
+        Console.WriteLine("== open the menu, click the locked ModelC, then switch to ModelB");
+        Click(scene, DemoScene.ScreenPointOf(scene.MenuToggle));
+        Run(scene, 40);
+        ReportMenu(scene);
+        Click(scene, DemoScene.ScreenPointOf(scene.ModelButtons[2]));
+        Click(scene, DemoScene.ScreenPointOf(scene.ModelButtons[1]));
+        for (int i = 0; i < 6; i++)
+        {
+            Run(scene, 15);
+            Console.WriteLine($"   t={Time.time:F2}s wipe scale={scene.Wipe.blackCircleRect.localScale.x:F1} logo={(scene.Wipe.GetComponentInChildren<SpriteRenderer>(true).sprite?.name ?? "none")} model={scene.Controller.modelId}");
+        }
+        Run(scene, 30);
+        ReportMenu(scene);
+
         Console.WriteLine("== what OnGUI drew in the last frame");
         foreach (var d in GUI.drawn) if (d.kind == "Label") Console.WriteLine($"   label at {d.rect}: {d.content}");
     }
@@ -72,6 +86,19 @@ public static class Program
     {
         EngineHost.SetMouse(position, down);
         Run(scene, frames);
+    }
+
+    static void Click(DemoScene scene, Vector2 at)
+    {
+        Press(scene, at, true, 1);
+        Press(scene, at, false, 1);
+    }
+
+    static void ReportMenu(DemoScene scene)
+    {
+        Console.WriteLine($"   drawer x={scene.Menu.drawerPanel.anchoredPosition.x:F0} overlay shown={scene.Overlay.gameObject.activeSelf} current model={scene.Controller.modelId}");
+        foreach (var b in scene.ModelButtons)
+            Console.WriteLine($"   button {b.modelId}: interactable={b.GetComponent<UnityEngine.UI.Button>().interactable} playing={b.transform.Find("PlayingOverlay").gameObject.activeSelf} locked={b.IsLocked}");
     }
 
     static void Run(DemoScene scene, int frames)

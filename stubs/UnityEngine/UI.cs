@@ -88,7 +88,11 @@ namespace UnityEngine.UI
         internal bool Contains(Vector2 screenPoint)
         {
             var rt = rectTransform;
-            return rt != null && rt.rect.Contains(rt.InverseTransformPoint(screenPoint));
+            if (rt == null) return false;
+            var corners = new Vector3[4];
+            rt.GetWorldCorners(corners);
+            Vector3 min = Vector3.Min(corners[0], corners[2]), max = Vector3.Max(corners[0], corners[2]);
+            return screenPoint.x >= min.x && screenPoint.x < max.x && screenPoint.y >= min.y && screenPoint.y < max.y;
         }
     }
 
