@@ -78,6 +78,29 @@ public static class Program
         Run(scene, 30);
         ReportMenu(scene);
 
+        Console.WriteLine("== rub the health-flagged BodyTouch until the gauge is full");
+        body = scene.ScreenPointOf("BodyTouch");
+        Press(scene, body, true, 1);
+        for (int i = 1; i <= 60 && scene.Gauge.CurrentHealth < scene.Gauge.MaxHealth; i++)
+        {
+            Press(scene, body + new Vector2(0f, i % 2 == 0 ? 100f : -100f), true, 1);
+            if (i % 15 == 0) ReportGauge(scene);
+        }
+        Press(scene, body, false, 2);
+        ReportGauge(scene);
+        Console.WriteLine("== click the MAX heart");
+        Click(scene, DemoScene.ScreenPointOf(scene.Heart));
+        Run(scene, 30);
+        ReportGauge(scene);
+        Run(scene, 200);
+        ReportGauge(scene);
+        Console.WriteLine("== switch back to ModelA from the menu");
+        Click(scene, DemoScene.ScreenPointOf(scene.MenuToggle));
+        Run(scene, 40);
+        Click(scene, DemoScene.ScreenPointOf(scene.ModelButtons[0]));
+        Run(scene, 120);
+        ReportGauge(scene);
+
         Console.WriteLine("== what OnGUI drew in the last frame");
         foreach (var d in GUI.drawn) if (d.kind == "Label") Console.WriteLine($"   label at {d.rect}: {d.content}");
     }
@@ -92,6 +115,14 @@ public static class Program
     {
         Press(scene, at, true, 1);
         Press(scene, at, false, 1);
+    }
+
+    static void ReportGauge(DemoScene scene)
+    {
+        var heart = scene.Heart.GetComponent<UnityEngine.UI.Image>();
+        Console.WriteLine($"   health={scene.Gauge.CurrentHealth:F1} text={scene.Gauge.healthText.text} heart={heart.sprite.name} heartScale={scene.Heart.transform.localScale.x:F3} glow={scene.Gauge.glowTargetImage.material.GetFloat("_GlowStrength"):F1} " +
+            $"leanButton={scene.AutoButton.interactable} switchButton={scene.MaxSwitchButton.activeSelf} pulsing={scene.Pulse.IsPulsing} slidOut={scene.GaugeSlide.IsSlidOut} panelX={((RectTransform)scene.GaugeSlide.transform).anchoredPosition.x:F0} " +
+            $"motions=[{string.Join(", ", scene.Controller.GetCurrentModelAnimator().playedStates)}]");
     }
 
     static void ReportMenu(DemoScene scene)
