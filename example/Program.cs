@@ -101,6 +101,23 @@ public static class Program
         Run(scene, 120);
         ReportGauge(scene);
 
+        Console.WriteLine("== after the switch the circle mask opened holes at the target parts");
+        var maskMaterial = scene.CircleMask.GetComponent<UnityEngine.UI.Image>().material;
+        Console.WriteLine($"   holes={maskMaterial.GetInt("_HoleCount")} centres=[{string.Join(", ", Array.ConvertAll(maskMaterial.GetVectorArray("_HoleCenters") ?? new Vector4[0], v => v.ToString()))}]");
+        Console.WriteLine($"   diff buttons: {string.Join(", ", Array.ConvertAll(scene.DiffPanel.GetComponentsInChildren<ChangeEquipImageButton>(), b => $"{b.name} ({b.GetComponent<UnityEngine.UI.RawImage>().texture.name})"))} panel height={scene.DiffPanel.rect.height:F0}");
+        var coat = scene.DiffPanel.GetChild(0).GetComponent<UnityEngine.UI.Button>();
+        Click(scene, DemoScene.ScreenPointOf(coat));
+        var animator = scene.Controller.GetCurrentModelAnimator();
+        Console.WriteLine($"   clicked {coat.name}: Coat layer weight={animator.GetLayerWeight(animator.GetLayerIndex("Coat"))}");
+        Click(scene, DemoScene.ScreenPointOf(scene.DiffPanel.GetChild(1)));
+
+        Console.WriteLine("== hover the portrait");
+        Press(scene, DemoScene.ScreenPointOf(scene.Portrait), false, 10);
+        var overlay = scene.Portrait.transform.Find("FaceNormal/HoverColorOverlay").GetComponent<UnityEngine.UI.Image>();
+        Console.WriteLine($"   overlay alpha={overlay.color.a:F2} shown={overlay.enabled}");
+        Press(scene, new Vector2(900f, 900f), false, 10);
+        Console.WriteLine($"   after leaving: overlay alpha={overlay.color.a:F2} shown={overlay.enabled}");
+
         Console.WriteLine("== what OnGUI drew in the last frame");
         foreach (var d in GUI.drawn) if (d.kind == "Label") Console.WriteLine($"   label at {d.rect}: {d.content}");
     }
