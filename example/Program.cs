@@ -118,6 +118,30 @@ public static class Program
         Press(scene, new Vector2(900f, 900f), false, 10);
         Console.WriteLine($"   after leaving: overlay alpha={overlay.color.a:F2} shown={overlay.enabled}");
 
+        Console.WriteLine("== the new model: physics settled once, wait until it is seen, play expressions on layers");
+        var model = scene.Controller.CurrentModel;
+        Console.WriteLine($"   physics stabilizations: {model.GetComponent<Live2D.Cubism.Framework.Physics.CubismPhysicsController>().StabilizationCount}");
+        var waiter = model.GetComponent<Live2DVisibilityWaiter>();
+        waiter.OnVisibleOnce += () => Console.WriteLine($"   the model is visible (t={Time.time:F2}s)");
+        waiter.StartCoroutine(waiter.WaitUntilVisible());
+        Run(scene, 2);
+        var mixer = model.GetComponent<Live2D.Cubism.Framework.Expression.Live2DExpressionLayerMixer>();
+        int smile = mixer.PlayExpressionFromList(0);
+        Run(scene, 15);
+        Console.WriteLine($"   Smile fading in (layer {smile}): ParamMouthOpenY={scene.Parameter("ParamMouthOpenY").Value:F3} ParamCheek={scene.Parameter("ParamCheek").Value:F3}");
+        Run(scene, 30);
+        Console.WriteLine($"   Smile in: ParamMouthOpenY={scene.Parameter("ParamMouthOpenY").Value:F3} ParamCheek={scene.Parameter("ParamCheek").Value:F3}");
+        int pout = mixer.PlayExpressionFromList(1);
+        Run(scene, 60);
+        Console.WriteLine($"   Smile and Pout (layer {pout}): ParamMouthOpenY={scene.Parameter("ParamMouthOpenY").Value:F3} ParamCheek={scene.Parameter("ParamCheek").Value:F3}");
+        mixer.StopAllExpressions();
+        Run(scene, 60);
+        Console.WriteLine($"   stopped: ParamMouthOpenY={scene.Parameter("ParamMouthOpenY").Value:F3} ParamCheek={scene.Parameter("ParamCheek").Value:F3}");
+
+        Console.WriteLine("== click near the bottom left corner: the marker and the ball warp there, kept inside");
+        Click(scene, new Vector2(5f, 5f));
+        Console.WriteLine($"   marker at {scene.WarpMarker.GetComponent<RectTransform>().anchoredPosition}, ball at screen {scene.Camera.WorldToScreenPoint(scene.WarpBall.transform.position)}");
+
         Console.WriteLine("== what OnGUI drew in the last frame");
         foreach (var d in GUI.drawn) if (d.kind == "Label") Console.WriteLine($"   label at {d.rect}: {d.content}");
     }

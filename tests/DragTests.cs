@@ -46,6 +46,7 @@ public class DragTests : SceneTest
 
         Mouse(body - new Vector2(0f, 20f), false, 40);
         Assert.Equal(0f, overrider.ContinuousWeight);
+        Assert.Equal(0f, scene.Parameter("ParamCheek").Value, 3);
     }
 
     [Fact]

@@ -75,10 +75,13 @@ namespace Live2D.Cubism.Framework
         public const int CubismPhysicsController = 600;
     }
 
-    /// <summary>Calls OnLateUpdate of the model's updatables once a frame, in ExecutionOrder.</summary>
+    /// <summary>Calls OnLateUpdate of the model's updatables once a frame, in ExecutionOrder. Before them, each
+    /// parameter that nothing outside changed since is restored to its value before last frame's updatables, so
+    /// blends do not pile up from frame to frame.</summary>
     public class CubismUpdateController : MonoBehaviour
     {
         ICubismUpdatable[] updatables = new ICubismUpdatable[0];
+        readonly Dictionary<CubismParameter, (float before, float after)> store = new Dictionary<CubismParameter, (float, float)>();
 
         public void Refresh()
         {
@@ -90,8 +93,15 @@ namespace Live2D.Cubism.Framework
 
         void LateUpdate()
         {
+            var parameters = this.FindCubismModel(true)?.Parameters ?? new CubismParameter[0];
+            foreach (var p in parameters)
+            {
+                if (store.TryGetValue(p, out var saved) && p.Value == saved.after) p.Value = saved.before;
+                store[p] = (p.Value, p.Value);
+            }
             foreach (var u in updatables)
                 if (u is Behaviour b && b && b.isActiveAndEnabled) u.OnLateUpdate();
+            foreach (var p in parameters) store[p] = (store[p].before, p.Value);
         }
     }
 
