@@ -20,9 +20,7 @@ public class GaugeTests : SceneTest
 
     void SwitchTo(int button)
     {
-        Click(DemoScene.ScreenPointOf(scene.MenuToggle));
-        Run(40);
-        Click(DemoScene.ScreenPointOf(scene.ModelButtons[button]));
+        ClickModelButton(button);
         Run(120);
     }
 

@@ -8,12 +8,6 @@ public class MenuTests : SceneTest
     float DrawerX => scene.Menu.drawerPanel.anchoredPosition.x;
     Button ButtonOf(int i) => scene.ModelButtons[i].GetComponent<Button>();
 
-    void OpenMenu()
-    {
-        Click(DemoScene.ScreenPointOf(scene.MenuToggle));
-        Run(40);
-    }
-
     [Fact]
     public void TheToggleOpensAndClosesTheDrawerWithItsOverlay()
     {
@@ -57,8 +51,7 @@ public class MenuTests : SceneTest
     [Fact]
     public void AModelButtonSwitchesBehindTheWipeAndMarksTheCurrentModel()
     {
-        OpenMenu();
-        Click(DemoScene.ScreenPointOf(scene.ModelButtons[1]));
+        ClickModelButton(1);
         Run(10);
         Assert.Equal("ModelBLogo", scene.Wipe.GetComponentInChildren<SpriteRenderer>(true).sprite.name);
         Assert.True(scene.Wipe.blackCircleRect.localScale.x > 1f);
@@ -98,9 +91,8 @@ public class MenuTests : SceneTest
     [Fact]
     public void AClickDuringASwitchIsIgnoredAndDragSoundsWaitForTheWipe()
     {
-        OpenMenu();
         using var log = new LogCapture();
-        Click(DemoScene.ScreenPointOf(scene.ModelButtons[1]));
+        ClickModelButton(1);
         ButtonOf(1).onClick.Invoke();
         Assert.True(log.Has(LogType.Log, "モデル切替中のため入力を無視します"));
         Mouse(new Vector2(100f, 100f), true);
@@ -116,9 +108,8 @@ public class MenuTests : SceneTest
     public void AFailedLoadRollsTheWipeBackAndReleasesTheSwitch()
     {
         Object.DestroyImmediate(scene.Registry.models[1].Prefab);
-        OpenMenu();
         using var log = new LogCapture();
-        Click(DemoScene.ScreenPointOf(scene.ModelButtons[1]));
+        ClickModelButton(1);
         Run(80);
         Assert.True(log.Has(LogType.Error, "ロードに失敗したため、切替演出を巻き戻します"));
         Assert.False(scene.Controller.IsModelReady);

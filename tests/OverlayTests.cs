@@ -10,17 +10,10 @@ public class OverlayTests : SceneTest
     Material MaskMaterial => MaskImage.material;
     Animator CurrentAnimator => scene.Controller.GetCurrentModelAnimator();
 
-    void SwitchTo(int button)
-    {
-        Click(DemoScene.ScreenPointOf(scene.MenuToggle));
-        Run(40);
-        Click(DemoScene.ScreenPointOf(scene.ModelButtons[button]));
-    }
-
     [Fact]
     public void AfterASwitchTheCircleMaskOpensHolesAtTheTargetPartsAndFades()
     {
-        SwitchTo(1);
+        ClickModelButton(1);
         for (int i = 0; i < 200 && !MaskImage.enabled; i++) Run(1);
         Assert.True(MaskImage.enabled);
         Assert.Equal(2, MaskMaterial.GetInt("_HoleCount"));
@@ -82,7 +75,7 @@ public class OverlayTests : SceneTest
         Click(DemoScene.ScreenPointOf(scene.DiffPanel.GetChild(1)));
         Assert.True(log.Has(LogType.Warning, "レイヤー 'Hat' が見つかりません"));
 
-        SwitchTo(1);
+        ClickModelButton(1);
         Run(120);
         Assert.Equal(2, scene.DiffPanel.childCount);
         Assert.Equal("ModelB_coat", scene.DiffPanel.GetChild(0).GetComponent<RawImage>().texture.name);

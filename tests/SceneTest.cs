@@ -25,4 +25,17 @@ public abstract class SceneTest
     }
 
     protected void Click(Vector2 at) { Mouse(at, true); Mouse(at, false); }
+
+    protected void OpenMenu()
+    {
+        Click(DemoScene.ScreenPointOf(scene.MenuToggle));
+        Run(40);
+    }
+
+    /// <summary>Opens the menu and clicks the button of model i.</summary>
+    protected void ClickModelButton(int i)
+    {
+        OpenMenu();
+        Click(DemoScene.ScreenPointOf(scene.ModelButtons[i]));
+    }
 }

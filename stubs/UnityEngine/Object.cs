@@ -75,7 +75,7 @@ namespace UnityEngine
             var found = new List<T>();
             foreach (var root in EngineHost.SceneRoots())
                 foreach (var c in root.GetComponentsInChildren<Component>(includeInactive))
-                    if (c is T t && (includeInactive || !(c is Behaviour b) || b.enabled)) found.Add(t);
+                    if (c is T t) found.Add(t);
             return found.ToArray();
         }
     }
