@@ -11,7 +11,7 @@ using UnityEngine.UI;
 namespace DG.Tweening
 {
     public delegate void TweenCallback();
-    public enum Ease { Unset, Linear, InQuad, OutQuad }
+    public enum Ease { Linear, InQuad, OutQuad }
     public enum LoopType { Restart }
 
     public abstract class Tween

@@ -9,7 +9,7 @@ using System.Reflection;
 
 namespace UnityEngine
 {
-    public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52 }
+    public enum HideFlags { None = 0 }
 
     public class Object
     {
@@ -51,7 +51,6 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)CloneObject(original, null, false);
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)CloneObject(original, parent, worldPositionStays);
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)CloneObject(original, parent, false);
 
         static Object CloneObject(Object original, Transform parent, bool worldPositionStays)
         {
@@ -93,7 +92,6 @@ namespace UnityEngine
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
         public GameObject(string name, params Type[] components)
         {
             this.name = name;
@@ -232,9 +230,7 @@ namespace UnityEngine
         internal bool done;
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         internal float until = float.NaN;
@@ -282,11 +278,6 @@ namespace UnityEngine
         {
             if (routine == null) return;
             routine.done = true;
-        }
-
-        public void StopAllCoroutines()
-        {
-            foreach (var co in EngineHost.coroutines) if (co.owner == this) co.done = true;
         }
     }
 }
