@@ -22,20 +22,20 @@ public class RegistryTests
     [Fact]
     public void LoadsFromResourcesAndFindsPrefabsAndDiffSettingsById()
     {
-        var hiyori = Prefab("Hiyori");
+        var model = Prefab("ModelA");
         var registry = Registered(new Live2DModelRegistry.Entry
         {
-            Id = "Hiyori", Prefab = hiyori,
+            Id = "ModelA", Prefab = model,
             DiffSettings = new[] { new Live2DModelRegistry.DiffSetting { Label = "Coat", AnimatorLayerName = "CoatLayer" } },
         });
 
         Assert.Same(registry, Live2DModelRegistry.LoadDefault());
-        Assert.Same(hiyori, Live2DModelRegistry.GetPrefabStatic("hiyori"));
-        Assert.True(registry.TryGetEntry("HIYORI", out var entry));
-        Assert.Equal("Hiyori", entry.Id);
-        Assert.True(registry.TryGetDiffSetting("hiyori", "Coat", out var diff));
+        Assert.Same(model, Live2DModelRegistry.GetPrefabStatic("modela"));
+        Assert.True(registry.TryGetEntry("MODELA", out var entry));
+        Assert.Equal("ModelA", entry.Id);
+        Assert.True(registry.TryGetDiffSetting("modela", "Coat", out var diff));
         Assert.Equal("CoatLayer", diff.AnimatorLayerName);
-        Assert.False(registry.TryGetDiffSetting("hiyori", "coat", out _));
+        Assert.False(registry.TryGetDiffSetting("modela", "coat", out _));
     }
 
     [Fact]
@@ -46,7 +46,7 @@ public class RegistryTests
         Application.logMessageReceived += log;
         try
         {
-            Assert.Null(Live2DModelRegistry.GetPrefabStatic("Hiyori"));
+            Assert.Null(Live2DModelRegistry.GetPrefabStatic("ModelA"));
             Assert.Contains(logs, m => m.Contains("Live2DModelRegistry が見つかりません"));
 
             var registry = Registered(new Live2DModelRegistry.Entry { Id = "NoPrefab" }, new Live2DModelRegistry.Entry { Id = "", Prefab = Prefab("x") });
