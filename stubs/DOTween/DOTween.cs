@@ -20,7 +20,7 @@ namespace DG.Tweening
         internal Ease ease = Ease.OutQuad;
         internal int loops = 1, loopsDone;
         internal float elapsed;
-        internal bool killed, completed, started, nested;
+        internal bool killed, completed, nested;
         internal TweenCallback onUpdate, onComplete;
 
         internal abstract float Duration { get; }
@@ -80,6 +80,7 @@ namespace DG.Tweening
         readonly float duration;
         readonly Action capture;
         readonly Action<float> apply;
+        bool started;
         internal override float Duration => duration;
 
         internal Tweener(object target, float duration, Action capture, Action<float> apply)
@@ -119,7 +120,6 @@ namespace DG.Tweening
 
         internal override void Goto(float t)
         {
-            started = true;
             for (; next < items.Count && items[next].start <= t; next++)
             {
                 var (start, tween, callback) = items[next];

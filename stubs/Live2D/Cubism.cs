@@ -181,7 +181,6 @@ namespace Live2D.Cubism.Framework.Raycasting
     {
         public CubismDrawable Drawable;
         public float Distance;
-        public Vector3 WorldPosition;
     }
 
     /// <summary>Hit-tests the drawables that carry a CubismRaycastable where the ray meets their plane.</summary>
@@ -201,9 +200,8 @@ namespace Live2D.Cubism.Framework.Raycasting
                 if (Mathf.Abs(denom) < 1e-6f) continue;
                 float distance = Vector3.Dot(normal, t.position - ray.origin) / denom;
                 if (distance < 0f || distance > maximumDistance) continue;
-                Vector3 world = ray.GetPoint(distance);
-                if (!Inside(t.InverseTransformPoint(world), drawable.VertexPositions, raycastable.Precision)) continue;
-                result[count++] = new CubismRaycastHit { Drawable = drawable, Distance = distance, WorldPosition = world };
+                if (!Inside(t.InverseTransformPoint(ray.GetPoint(distance)), drawable.VertexPositions, raycastable.Precision)) continue;
+                result[count++] = new CubismRaycastHit { Drawable = drawable, Distance = distance };
             }
             return count;
         }

@@ -24,7 +24,6 @@ namespace UnityEngine
         }
         public HideFlags hideFlags { get; set; }
 
-        internal bool IsAlive => !destroyed;
         public static implicit operator bool(Object o) => !ReferenceEquals(o, null) && !o.destroyed;
         public static bool operator ==(Object a, Object b)
         {
