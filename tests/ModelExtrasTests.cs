@@ -34,6 +34,33 @@ public class ModelExtrasTests : SceneTest
     }
 
     [Fact]
+    public void TheOnlyLayerBlendsByItsWeightAndFadesOutOverItsRestingValues()
+    {
+        scene.Parameter("ParamMouthOpenY").Value = 0.8f;
+        scene.Parameter("ParamCheek").Value = 0.1f;
+        int smile = Mixer.PlayExpressionFromList(0, 0.4f);
+        Run(60);
+        Assert.Equal(0.88f, Mouth, 3);
+        Assert.Equal(0.3f, Cheek, 3);
+
+        Mixer.SetLayerWeight(smile, 1f);
+        Mixer.StopExpression(smile);
+        Run(15);
+        Assert.Equal(0.9f, Mouth, 2);
+        Assert.Equal(0.35f, Cheek, 2);
+        Run(20);
+        Assert.Equal(0.8f, Mouth, 3);
+        Assert.Equal(0.1f, Cheek, 3);
+
+        Mixer.ExpressionsList.CubismExpressionObjects[0].FadeInTime = 0f;
+        Mixer.SyncExp3SettingsWithExpressionList();
+        Mixer.Exp3Settings[0].Enabled = false;
+        Mixer.PlayExpressionFromList(0);
+        Run(10);
+        Assert.Equal(0.8f, Mouth, 3);
+    }
+
+    [Fact]
     public void LaterLayersBlendOverEarlierOnesByTheirWeight()
     {
         Mixer.PlayExpressionFromList(0);

@@ -412,14 +412,14 @@ namespace Live2D.Cubism.Framework.Expression
 
                 CalculateExpressionParameters(i, playingExpression, localEnableBlend);
 
-                // The sum of each layer's fade-in progress becomes the write weight. A layer with
-                // no fade-in counts as 1.
-                updateWeight += playingExpression.FadeInTime == 0.0f
+                // The sum of each layer's fade-in progress times its enable blend, weight and
+                // fade-out becomes the write weight. A layer with no fade-in counts as fully faded in.
+                updateWeight += (playingExpression.FadeInTime == 0.0f
                     ? 1.0f
                     : CubismFadeMath.GetEasingSine(
                         (playingExpression.ExpressionUserTime - playingExpression.ExpressionStartTime) /
                         playingExpression.FadeInTime
-                    ) * localEnableBlend;
+                    )) * localEnableBlend * playingExpression.Weight * playingExpression.FadeOutWeight;
             }
 
             // Example: two half-faded layers give 0.5 + 0.5 = 1; three give 1.5, capped to 1.
