@@ -142,6 +142,16 @@ public static class Program
         Click(scene, new Vector2(5f, 5f));
         Console.WriteLine($"   marker at {scene.WarpMarker.GetComponent<RectTransform>().anchoredPosition}, ball at screen {scene.Camera.WorldToScreenPoint(scene.WarpBall.transform.position)}");
 
+        Console.WriteLine("== click the gauge's auto-increase button, wait a second, click it again");
+        var heartImage = scene.Heart.GetComponent<UnityEngine.UI.Image>();
+        Console.WriteLine($"   before: health={scene.Gauge.CurrentHealth:F1} heart colour={heartImage.color}");
+        Click(scene, DemoScene.ScreenPointOf(scene.AutoButton));
+        Run(scene, 60);
+        Console.WriteLine($"   on: toggle={scene.AutoToggle.On} autoIncrease={scene.Gauge.autoIncreaseEnabled} health={scene.Gauge.CurrentHealth:F1} heart colour={heartImage.color}");
+        Click(scene, DemoScene.ScreenPointOf(scene.AutoButton));
+        Run(scene, 60);
+        Console.WriteLine($"   off: toggle={scene.AutoToggle.On} autoIncrease={scene.Gauge.autoIncreaseEnabled} health={scene.Gauge.CurrentHealth:F1} heart colour={heartImage.color}");
+
         Console.WriteLine("== what OnGUI drew in the last frame");
         foreach (var d in GUI.drawn) if (d.kind == "Label") Console.WriteLine($"   label at {d.rect}: {d.content}");
     }

@@ -7,6 +7,7 @@ public class GaugeTests : SceneTest
 {
     Image HeartImage => scene.Heart.GetComponent<Image>();
     RectTransform Panel => (RectTransform)scene.GaugeSlide.transform;
+    Vector2 AutoButton => DemoScene.ScreenPointOf(scene.AutoButton);
 
     void FillByDragging()
     {
@@ -42,32 +43,43 @@ public class GaugeTests : SceneTest
     }
 
     [Fact]
-    public void AutoIncreaseAndDecayRunPerFrame()
+    public void TheAutoButtonTogglesAutoIncreaseAndHoldsTheHeartColourWhileOnAndDecayRunsPerFrame()
     {
-        scene.Gauge.autoIncreasePerSecond = 30f;
-        scene.Gauge.EnableAutoIncrease();
-        Run(60);
-        Assert.Equal(30f, scene.Gauge.CurrentHealth, 0);
-        scene.Gauge.DisableAutoIncrease();
-        scene.Gauge.decayPerSecond = 10f;
+        Color resting = HeartImage.color;
+        Click(AutoButton);
+        Assert.True(scene.AutoToggle.On);
         Run(60);
         Assert.Equal(20f, scene.Gauge.CurrentHealth, 0);
+        Assert.Equal(resting, HeartImage.color);
+
+        Click(AutoButton);
+        Assert.False(scene.AutoToggle.On);
+        float health = scene.Gauge.CurrentHealth;
+        Run(30);
+        Assert.Equal(health, scene.Gauge.CurrentHealth);
+        Assert.Equal(Color.Lerp(scene.Heart.minColor, scene.Heart.maxColor, health / 100f), HeartImage.color);
+        scene.Gauge.decayPerSecond = 10f;
+        Run(60);
+        Assert.Equal(health - 10f, scene.Gauge.CurrentHealth, 0);
     }
 
     [Fact]
     public void AFullGaugeGlowsLocksItsButtonsAndAModelSwitchResetsIt()
     {
-        scene.AutoToggle.On = true;
+        Click(AutoButton);
         FillByDragging();
         Assert.Equal(100f, scene.Gauge.CurrentHealth);
         Assert.Equal("100", scene.Gauge.healthText.text);
         Assert.Equal(0.7f, scene.Gauge.glowTargetImage.material.GetFloat("_GlowStrength"), 3);
         Assert.False(scene.AutoButton.interactable);
+        Click(AutoButton);
+        Assert.True(scene.AutoToggle.On);
 
         SwitchTo(1);
         Assert.Equal(0f, scene.Gauge.CurrentHealth);
         Assert.True(scene.AutoButton.interactable);
         Assert.False(scene.AutoToggle.On);
+        Assert.False(scene.Gauge.autoIncreaseEnabled);
         Assert.Same(Graphic.defaultGraphicMaterial, scene.Gauge.glowTargetImage.material);
     }
 

@@ -1,9 +1,12 @@
 // Stand-in for Lean Touch (Lean.Touch) and Lean GUI (Lean.Gui), written from what the scripts call. A LeanTouch
 // component in the scene turns the mouse into the finger of Index -1 before the scripts' Update runs, and raises
 // OnFingerUpdate for each finger each frame. LeanDragTranslate moves its object with the dragging finger.
+// LeanButton takes a click through the EventSystem; LeanToggle raises its on and off events.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Events;
+using UnityEngine.EventSystems;
 
 namespace Lean.Touch
 {
@@ -75,15 +78,37 @@ namespace Lean.Touch
 
 namespace Lean.Gui
 {
-    public class LeanButton : MonoBehaviour
+    /// <summary>Takes a left click through the EventSystem and raises OnClick only while interactable.</summary>
+    public class LeanButton : MonoBehaviour, IPointerClickHandler
     {
         public bool interactable = true;
+        /// <summary>Host side: the scene's wiring listens here.</summary>
+        public UnityEvent OnClick = new UnityEvent();
+
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (interactable && eventData.button == PointerEventData.InputButton.Left) OnClick.Invoke();
+        }
     }
 
+    /// <summary>Raises OnOn or OnOff when its state changes.</summary>
     public class LeanToggle : MonoBehaviour
     {
         [SerializeField] bool on;
-        public bool On { get => on; set => on = value; }
+        /// <summary>Host side: the scene's wiring listens here.</summary>
+        public UnityEvent OnOn = new UnityEvent(), OnOff = new UnityEvent();
+        public bool On
+        {
+            get => on;
+            set
+            {
+                if (on == value) return;
+                on = value;
+                (on ? OnOn : OnOff).Invoke();
+            }
+        }
         public void TurnOff() => On = false;
+        /// <summary>Host side: what the scene's button click calls.</summary>
+        public void Toggle() => On = !On;
     }
 }
