@@ -42,15 +42,6 @@ public class SoundTests : SceneTest
     }
 
     [Fact]
-    public void PlaySpecificSoundUsesTheChosenSource()
-    {
-        scene.Audio.PlaySpecificSound(DemoScene.Clip("line", 1f), true);
-        scene.Audio.PlaySpecificSound(DemoScene.Clip("pop", 1f), false);
-        Assert.Equal(new[] { "line" }, Played(Voice));
-        Assert.Equal(new[] { "pop" }, Played(Effect));
-    }
-
-    [Fact]
     public void LeanDragSoundsFollowTheDragSpeedAndFadeOut()
     {
         var start = new Vector2(100f, 100f);

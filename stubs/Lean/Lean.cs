@@ -57,8 +57,6 @@ namespace Lean.Touch
 
     public class LeanDragTranslate : MonoBehaviour
     {
-        public Camera Camera;
-
         void Update()
         {
             var finger = LeanTouch.Fingers.Find(f => f.Set && !f.Down);
@@ -68,7 +66,7 @@ namespace Lean.Touch
                 transform.position += (Vector3)finger.ScreenDelta;
                 return;
             }
-            var cam = Camera != null ? Camera : Camera.main;
+            var cam = Camera.main;
             if (cam == null) return;
             Vector3 screen = cam.WorldToScreenPoint(transform.position);
             transform.position = cam.ScreenToWorldPoint(screen + (Vector3)finger.ScreenDelta);
@@ -78,7 +76,7 @@ namespace Lean.Touch
 
 namespace Lean.Gui
 {
-    /// <summary>Takes a left click through the EventSystem and raises OnClick only while interactable.</summary>
+    /// <summary>Takes a click through the EventSystem and raises OnClick only while interactable.</summary>
     public class LeanButton : MonoBehaviour, IPointerClickHandler
     {
         public bool interactable = true;
@@ -87,7 +85,7 @@ namespace Lean.Gui
 
         public void OnPointerClick(PointerEventData eventData)
         {
-            if (interactable && eventData.button == PointerEventData.InputButton.Left) OnClick.Invoke();
+            if (interactable) OnClick.Invoke();
         }
     }
 

@@ -115,7 +115,7 @@ namespace Live2D.Cubism.Framework
 
 namespace Live2D.Cubism.Framework.LookAt
 {
-    public enum CubismLookAxis { X, Y, Z }
+    public enum CubismLookAxis { X, Y }
 
     public interface ICubismLookTarget
     {
@@ -161,7 +161,7 @@ namespace Live2D.Cubism.Framework.LookAt
             {
                 var parameter = source ? source.GetComponent<CubismParameter>() : null;
                 if (parameter == null) continue;
-                float axis = source.Axis == CubismLookAxis.X ? position.x : source.Axis == CubismLookAxis.Y ? position.y : position.z;
+                float axis = source.Axis == CubismLookAxis.X ? position.x : position.y;
                 parameter.OverrideValue(source.Factor * axis);
             }
         }
@@ -170,7 +170,7 @@ namespace Live2D.Cubism.Framework.LookAt
 
 namespace Live2D.Cubism.Framework.Raycasting
 {
-    public enum CubismRaycastablePrecision { BoundingBox, Triangles }
+    public enum CubismRaycastablePrecision { Triangles }
 
     public class CubismRaycastable : MonoBehaviour
     {
@@ -200,16 +200,14 @@ namespace Live2D.Cubism.Framework.Raycasting
                 if (Mathf.Abs(denom) < 1e-6f) continue;
                 float distance = Vector3.Dot(normal, t.position - ray.origin) / denom;
                 if (distance < 0f || distance > maximumDistance) continue;
-                if (!Inside(t.InverseTransformPoint(ray.GetPoint(distance)), drawable.VertexPositions, raycastable.Precision)) continue;
+                if (!Inside(t.InverseTransformPoint(ray.GetPoint(distance)), drawable.VertexPositions)) continue;
                 result[count++] = new CubismRaycastHit { Drawable = drawable, Distance = distance };
             }
             return count;
         }
 
-        static bool Inside(Vector2 p, Vector3[] v, CubismRaycastablePrecision precision)
+        static bool Inside(Vector2 p, Vector3[] v)
         {
-            if (precision == CubismRaycastablePrecision.BoundingBox)
-                return p.x >= v.Min(q => q.x) && p.x <= v.Max(q => q.x) && p.y >= v.Min(q => q.y) && p.y <= v.Max(q => q.y);
             for (int i = 1; i + 1 < v.Length; i++)
                 if (InTriangle(p, v[0], v[i], v[i + 1])) return true;
             return false;

@@ -109,7 +109,6 @@ namespace UnityEngine
 
         internal void Attach(Component c) { c.gameObjectValue = this; components.Add(c); }
 
-        public GameObject gameObject => this;
         public Transform transform => (Transform)components[0];
         public bool activeSelf => activeSelfValue;
         public bool activeInHierarchy => activeSelfValue && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
@@ -127,8 +126,7 @@ namespace UnityEngine
         public Component AddComponent(Type type)
         {
             foreach (RequireComponent req in type.GetCustomAttributes(typeof(RequireComponent), true))
-                foreach (var needed in new[] { req.m_Type0, req.m_Type1 })
-                    if (needed != null && GetComponent(needed) == null) AddComponent(needed);
+                if (GetComponent(req.m_Type0) == null) AddComponent(req.m_Type0);
             if (type == typeof(RectTransform) && !(transform is RectTransform))
             {
                 var old = transform;
@@ -174,9 +172,7 @@ namespace UnityEngine
         internal GameObject gameObjectValue;
         public GameObject gameObject => gameObjectValue;
         public Transform transform => gameObjectValue.transform;
-        public string tag => gameObjectValue.tag;
         public T GetComponent<T>() where T : class => gameObjectValue.GetComponent<T>();
-        public Component GetComponent(Type type) => gameObjectValue.GetComponent(type);
         public T[] GetComponents<T>() where T : class => gameObjectValue.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) where T : class => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
@@ -201,7 +197,6 @@ namespace UnityEngine
                 }
             return null;
         }
-        public void SendMessage(string methodName, object value) => gameObjectValue.SendMessage(methodName, value);
     }
 
     public class Behaviour : Component

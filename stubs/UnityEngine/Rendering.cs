@@ -8,7 +8,6 @@ namespace UnityEngine
 {
     public class Camera : Behaviour
     {
-        public bool orthographic = true;
         public float orthographicSize = 5f;
         public float nearClipPlane = 0.3f;
         public float depth;
@@ -91,8 +90,7 @@ namespace UnityEngine
     public class Sprite : Object
     {
         public Texture2D texture { get; private set; }
-        public Rect rect { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, rect = rect };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture };
     }
 
     public class Shader : Object
@@ -120,10 +118,8 @@ namespace UnityEngine
         public void SetFloat(int id, float v) => values[id] = v;
         public void SetInt(string name, int v) => values[Shader.PropertyToID(name)] = (float)v;
         public void SetInt(int id, int v) => values[id] = (float)v;
-        public void SetColor(string name, Color v) => values[Shader.PropertyToID(name)] = v;
         public void SetColor(int id, Color v) => values[id] = v;
         public void SetVectorArray(int id, Vector4[] v) => values[id] = v.ToArray();
-        public void SetVectorArray(string name, Vector4[] v) => SetVectorArray(Shader.PropertyToID(name), v);
 
         /// <summary>Host side: reads back what was set.</summary>
         public float GetFloat(string name) => values.TryGetValue(Shader.PropertyToID(name), out var v) && v is float f ? f : 0f;
@@ -152,5 +148,5 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum CompareFunction { Disabled = 0, Never = 1, Less = 2, Equal = 3, LessEqual = 4, Greater = 5, NotEqual = 6, GreaterEqual = 7, Always = 8 }
+    public enum CompareFunction { NotEqual = 6 }
 }

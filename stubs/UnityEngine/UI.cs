@@ -11,7 +11,7 @@ using UnityEngine.UI;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay = 0, ScreenSpaceCamera = 1, WorldSpace = 2 }
+    public enum RenderMode { ScreenSpaceOverlay = 0 }
 
     [RequireComponent(typeof(RectTransform))]
     [DefaultExecutionOrder(-1000)]
@@ -196,9 +196,8 @@ namespace UnityEngine.EventSystems
 
     public class PointerEventData
     {
-        public enum InputButton { Left = 0, Right = 1, Middle = 2 }
+        public enum InputButton { Left = 0 }
         public InputButton button { get; set; }
-        public Vector2 position { get; set; }
         public PointerEventData(EventSystem eventSystem) { }
     }
 
@@ -214,8 +213,8 @@ namespace UnityEngine.EventSystems
 
         void Update()
         {
-            var data = new PointerEventData(this) { button = PointerEventData.InputButton.Left, position = Input.mousePosition };
-            GameObject hit = RaycastTop(data.position);
+            var data = new PointerEventData(this) { button = PointerEventData.InputButton.Left };
+            GameObject hit = RaycastTop(Input.mousePosition);
             var chain = new List<GameObject>();
             for (var t = hit != null ? hit.transform : null; t != null; t = t.parent) chain.Add(t.gameObject);
             foreach (var go in hovered.Except(chain).ToList()) Send<IPointerExitHandler>(go, h => h.OnPointerExit(data));
