@@ -17,7 +17,7 @@ namespace UnityEngine
     [DefaultExecutionOrder(-1000)]
     public class Canvas : MonoBehaviour
     {
-        public RenderMode renderMode { get; set; } = RenderMode.ScreenSpaceOverlay;
+        public RenderMode renderMode => RenderMode.ScreenSpaceOverlay;
         public Canvas rootCanvas
         {
             get
@@ -38,7 +38,7 @@ namespace UnityEngine
 
         void FitScreen()
         {
-            if (transform.parent != null || renderMode != RenderMode.ScreenSpaceOverlay || !(transform is RectTransform rt)) return;
+            if (transform.parent != null || !(transform is RectTransform rt)) return;
             rt.pivot = new Vector2(0.5f, 0.5f);
             rt.anchorMin = rt.anchorMax = Vector2.zero;
             rt.sizeDelta = new Vector2(Screen.width, Screen.height);
