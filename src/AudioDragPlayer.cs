@@ -126,7 +126,8 @@ public class AudioDragPlayer : MonoBehaviour
     private IEnumerator FadeOutAfterDelay(float delay)
     {
         yield return new WaitForSeconds(delay);
-        yield return StartCoroutine(FadeOut(fadeDuration));
+        // The fade runs inside this coroutine, so stopping fadeCoroutine also stops the fade.
+        yield return FadeOut(fadeDuration);
     }
 
     private IEnumerator FadeOut(float duration)

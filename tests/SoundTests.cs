@@ -75,6 +75,16 @@ public class SoundTests : SceneTest
             Assert.False(Lean.isPlaying);
             Mouse(start + new Vector2(0f, 450f), true, 5);
             Assert.Single(Lean.played);
+
+            AudioDragPlayer.SetSuspended(false);
+            Mouse(start + new Vector2(0f, 600f), true, 70);
+            AudioDragPlayer.SetSuspended(true);
+            Mouse(start + new Vector2(0f, 750f), true);
+            AudioDragPlayer.SetSuspended(false);
+            Mouse(start + new Vector2(0f, 900f), true, 20);
+            Assert.Equal(3, Lean.played.Count);
+            Assert.True(Lean.isPlaying);
+            Assert.Equal(1f, Lean.volume);
         }
         finally { AudioDragPlayer.SetSuspended(false); }
     }
