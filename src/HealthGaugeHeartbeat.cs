@@ -677,9 +677,9 @@ public class HealthGaugeHeartbeat : MonoBehaviour, IPointerClickHandler
     /// </summary>
     private void StartPulse(PulseRange range)
     {
-        // The previous sequence is killed without resetting scale, so the new beat starts from
-        // wherever the old one left off instead of snapping back.
-        StopPulse(false);
+        // The previous sequence is killed and the scale reset, because each looping beat rewinds
+        // to the scale it first started from; a beat started mid-expansion would jump back there.
+        StopPulse(true);
 
         // 区切りなしの場合は拍動しない。
         if (range == PulseRange.None)

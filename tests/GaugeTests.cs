@@ -92,6 +92,12 @@ public class GaugeTests : SceneTest
         float largest = 1f;
         for (int i = 0; i < 60; i++) { Run(1); largest = Mathf.Max(largest, scene.Heart.transform.localScale.x); }
         Assert.InRange(largest, 1.03f, 1.071f);
+
+        for (int i = 0; i < 120 && scene.Heart.transform.localScale.x < 1.05f; i++) Run(1);
+        scene.Gauge.SetHealth(30f);
+        float rise = 0f, last = scene.Heart.transform.localScale.x;
+        for (int i = 0; i < 150; i++) { Run(1); rise = Mathf.Max(rise, scene.Heart.transform.localScale.x - last); last = scene.Heart.transform.localScale.x; }
+        Assert.InRange(rise, 0.001f, 0.03f);
         Assert.Equal("HeartNormal", HeartImage.sprite.name);
         Assert.False(scene.MaxSwitchButton.activeSelf);
     }
