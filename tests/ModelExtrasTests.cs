@@ -70,6 +70,15 @@ public class ModelExtrasTests : SceneTest
         Mixer.SetLayerWeight(pout, 1f);
         Run(1);
         Assert.Equal(0.2f, Cheek, 3);
+
+        var blush = ScriptableObject.CreateInstance<CubismExpressionData>();
+        blush.Parameters = new[] { new SerializableExpressionParameter { Id = "ParamCheek", Value = 0.2f, Blend = CubismParameterBlendMode.Additive } };
+        Mixer.StopAllExpressions(0f);
+        Mixer.PlayExpressionFromList(0);
+        Mixer.PlayExpression(blush, 0.5f);
+        Run(90);
+        Assert.Equal(0.5f, Mouth, 3);
+        Assert.Equal(0.35f, Cheek, 3);
     }
 
     [Fact]
@@ -87,10 +96,13 @@ public class ModelExtrasTests : SceneTest
     public void TheLegacyPathAddsAndOverwritesByFadeWeight()
     {
         Mixer.UseLegacyBlendCalculation = true;
-        Mixer.PlayExpressionFromList(0);
+        int smile = Mixer.PlayExpressionFromList(0);
         Run(60);
         Assert.Equal(1f, Mouth, 3);
         Assert.Equal(0.5f, Cheek, 3);
+        Mixer.SetLayerWeight(smile, 0.4f);
+        Run(1);
+        Assert.Equal(0.4f, Mouth, 3);
         Mixer.StopAllExpressions(0f);
         Run(1);
         Assert.Equal(0f, Mouth);

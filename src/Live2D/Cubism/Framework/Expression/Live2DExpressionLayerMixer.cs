@@ -355,7 +355,7 @@ namespace Live2D.Cubism.Framework.Expression
                         case CubismParameterBlendMode.Override:
                             playingExpression.Destinations[j].OverrideValue(
                                 playingExpression.Destinations[j].Value * (1f - playingExpression.FadeWeight) +
-                                playingExpression.Value[j] * playingExpression.FadeInWeight
+                                playingExpression.Value[j] * playingExpression.FadeWeight
                             );
                             break;
                     }
@@ -442,7 +442,7 @@ namespace Live2D.Cubism.Framework.Expression
                 );
 
                 // Reset to neutral so next frame's layers start clean; OverwriteValue is reseeded
-                // per layer in CalculateExpressionParameters.
+                // by the first layer in CalculateExpressionParameters.
                 currentParameterValue.AdditiveValue = DefaultAdditiveValue;
                 currentParameterValue.MultiplyValue = DefaultMultiplyValue;
                 _expressionParameterValues[i] = currentParameterValue;
@@ -491,7 +491,7 @@ namespace Live2D.Cubism.Framework.Expression
                 if (currentParameterValue.Parameter == null) continue;
 
                 var value = currentParameterValue.Parameter.Value;
-                var overwriteValue = currentParameterValue.OverwriteValue = value;
+                var overwriteValue = value;
 
                 var expressionSources = playingExpression.Destinations;
                 var expressionParameterIndex = -1;
