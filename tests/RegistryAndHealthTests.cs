@@ -82,14 +82,15 @@ public class HealthTests
     }
 
     [Fact]
-    public void StartsFullAndSetHealthClamps()
+    public void StartsFullAndSetHealthClampsAndReportsTheDrop()
     {
         Assert.Equal(100f, health.CurrentHealth);
         health.SetHealth(150f);
         Assert.Equal(100f, health.CurrentHealth);
         health.SetHealth(-5f);
         Assert.Equal(0f, health.CurrentHealth);
-        Assert.Empty(changes);
+        Assert.Equal(new[] { -100f }, changes);
+        Assert.Equal(1, emptied);
     }
 
     [Fact]
@@ -98,7 +99,7 @@ public class HealthTests
         health.SetHealth(90f);
         health.AddHealth(25f);
         Assert.Equal(100f, health.CurrentHealth);
-        Assert.Equal(new[] { 10f }, changes);
+        Assert.Equal(new[] { -10f, 10f }, changes);
     }
 
     [Fact]
@@ -106,11 +107,11 @@ public class HealthTests
     {
         health.SetHealth(30f);
         health.ApplyDamage(50f);
-        Assert.Equal(new[] { -30f }, changes);
+        Assert.Equal(new[] { -70f, -30f }, changes);
         health.ApplyDamage(10f);
         health.AddHealth(10f);
         Assert.Equal(0f, health.CurrentHealth);
         Assert.Equal(1, emptied);
-        Assert.Single(changes);
+        Assert.Equal(2, changes.Count);
     }
 }

@@ -45,9 +45,14 @@ namespace Raldator.HealthSystem
 
             float healthChange = CurrentHealth - previousHealth;
 
-            if (healthChange > 0)
+            if (Mathf.Abs(healthChange) > 0)
             {
                 this.OnHealthChanged?.Invoke(healthChange);
+
+                if (CurrentHealth <= 0)
+                {
+                    this.OnHealthEmpty?.Invoke();
+                }
             }
         }
 
