@@ -68,6 +68,15 @@ public class CircleMaskOverlayController : MonoBehaviour
         _image.enabled = false; // 初期は非表示
     }
 
+    private void OnDestroy()
+    {
+        // The cloned material belongs to this component and is released with it.
+        if (_materialInstance != null)
+        {
+            Destroy(_materialInstance);
+        }
+    }
+
     /// <summary>
     /// 指定時間だけ一度開いて閉じる演出。重複呼び出しは後勝ちで再スタート。
     /// </summary>
@@ -107,7 +116,8 @@ public class CircleMaskOverlayController : MonoBehaviour
 
         if (duration > 0f)
         {
-            yield return new WaitForSeconds(duration);
+            // Unscaled like the fades, so the overlay still closes while the game is paused.
+            yield return new WaitForSecondsRealtime(duration);
         }
 
         // フェードアウト

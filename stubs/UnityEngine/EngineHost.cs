@@ -137,6 +137,7 @@ namespace UnityEngine
                 switch (co.waitingFor)
                 {
                     case WaitForSeconds w when Time.time < w.until: return;
+                    case WaitForSecondsRealtime r when Time.unscaledTime < r.until: return;
                     case Coroutine inner when !inner.done: return;
                     case int frame when Time.frameCount <= frame: return;
                 }
@@ -150,6 +151,7 @@ namespace UnityEngine
                 {
                     case null: co.waitingFor = Time.frameCount; return;
                     case WaitForSeconds w: w.until = Time.time + w.seconds; co.waitingFor = w; break;
+                    case WaitForSecondsRealtime r: r.until = Time.unscaledTime + r.seconds; co.waitingFor = r; break;
                     case Coroutine inner: co.waitingFor = inner; break;
                     case IEnumerator nested: co.stack.Push(nested); break;
                     default: co.waitingFor = Time.frameCount; return;

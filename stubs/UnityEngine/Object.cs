@@ -231,6 +231,14 @@ namespace UnityEngine
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
     }
 
+    /// <summary>Like WaitForSeconds, in unscaled time.</summary>
+    public sealed class WaitForSecondsRealtime
+    {
+        internal readonly float seconds;
+        internal float until = float.NaN;
+        public WaitForSecondsRealtime(float time) { seconds = time; }
+    }
+
     public class MonoBehaviour : Behaviour
     {
         internal bool awakeCalled, enableCalled, startCalled;
