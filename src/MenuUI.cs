@@ -254,11 +254,11 @@ public class MenuUI : MonoBehaviour
             slideTweener.Kill();
         }
 
-        // The interrupted slide's callback is still run, once, before the new slide replaces it;
-        // every caller's callback fires exactly once.
+        // The interrupted slide's callback is still run, once, after the new slide has replaced
+        // it, so a slide it starts in turn interrupts this one; every caller's callback fires
+        // exactly once.
         System.Action previous = pendingSlideCallback;
         pendingSlideCallback = null;
-        previous?.Invoke();
 
         pendingSlideCallback = onCompleted;
 
@@ -271,5 +271,6 @@ public class MenuUI : MonoBehaviour
                 pendingSlideCallback = null;
                 callback?.Invoke();
             });
+        previous?.Invoke();
     }
 }
