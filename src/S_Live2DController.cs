@@ -134,9 +134,6 @@ public class S_Live2DController : MonoBehaviour
             if (reg != null && reg.TryGetEntry(modelId, out registryEntry))
             {
                 prefab = registryEntry.Prefab;
-                // レジストリで上書きされている場合は反映
-                modelLocalPosition = registryEntry.LocalPosition;
-                modelLocalScale = registryEntry.LocalScale;
             }
             else
             {
@@ -162,11 +159,14 @@ public class S_Live2DController : MonoBehaviour
 
             var parent = ResolveParent();
 
-            Vector3 initialLocalPos = GetInitialLocalPosition(parent);
+            // レジストリで上書きされている場合は反映
+            Vector3 initialLocalPos = registryEntry != null ? registryEntry.LocalPosition : GetInitialLocalPosition(parent);
+            float localScale = registryEntry != null ? registryEntry.LocalScale : modelLocalScale;
 
             // Instantiate with worldPositionStays false, so the prefab's own local transform is
             // kept relative to the parent and then overwritten by the two lines below, making
-            // position and scale always come from modelLocalPosition and modelLocalScale.
+            // position and scale always come from the registry entry, or else from
+            // modelLocalPosition and modelLocalScale, which a registry load leaves as configured.
             _current = Instantiate(prefab, parent, false);
             if (_current == null)
             {
@@ -176,8 +176,8 @@ public class S_Live2DController : MonoBehaviour
             _current.hideFlags = HideFlags.None;
             _current.transform.localPosition = initialLocalPos;
             // Only x and y are scaled; z stays 1 so the model's depth ordering is unchanged. For
-            // example modelLocalScale 1.5 gives a local scale of (1.5, 1.5, 1).
-            _current.transform.localScale = new Vector3(modelLocalScale, modelLocalScale, 1f);
+            // example a scale of 1.5 gives a local scale of (1.5, 1.5, 1).
+            _current.transform.localScale = new Vector3(localScale, localScale, 1f);
 
             Debug.Log($"Live2D プレハブ '{prefab.name}' を '{parent.name}' 配下に生成しました。pos={_current.transform.localPosition} scale={_current.transform.localScale}");
 
@@ -1065,13 +1065,12 @@ public class S_Live2DController : MonoBehaviour
 
     private static Transform ResolveTouchTargetTransform(Transform drawablesRoot, CubismDrawable[] targetDrawables, int index, string targetName)
     {
-        // Index i refers to the position in targetNames. This assumes that list and
-        // TargetDrawables are aligned, which holds only when the names came from TargetNames,
-        // since ExtractTargetNames drops nulls and shifts indices.
+        // Index i refers to the position in targetNames. ExtractTargetNames drops nulls and
+        // shifts indices, so the drawable at that index is used only when its name matches.
         if (targetDrawables != null && index >= 0 && index < targetDrawables.Length)
         {
             var drawable = targetDrawables[index];
-            if (drawable != null)
+            if (drawable != null && drawable.name == targetName)
             {
                 return drawable.transform;
             }
