@@ -38,6 +38,15 @@ public class CenterDebugDisplay : MonoBehaviour
         RefreshCenter();
     }
 
+    private void OnDestroy()
+    {
+        // The runtime texture is released with this component.
+        if (_pixel != null)
+        {
+            Destroy(_pixel);
+        }
+    }
+
     private void OnGUI()
     {
         // Recomputed on every GUI event so the marker follows a moving target and camera changes.
@@ -112,9 +121,9 @@ public class CenterDebugDisplay : MonoBehaviour
             Vector3 sp = cam.WorldToScreenPoint(worldPos);
             if (sp.z <= 0f) continue; // カメラ背面
             Rect pr = cam.pixelRect;
-            // Screen coordinates are compared against the camera's own pixel size, so a camera
+            // Screen coordinates are compared against the camera's own pixel rect, so a camera
             // that sees the point only outside its viewport is skipped.
-            if (sp.x < 0f || sp.y < 0f || sp.x > pr.width || sp.y > pr.height) continue; // 可視領域外
+            if (sp.x < pr.xMin || sp.y < pr.yMin || sp.x > pr.xMax || sp.y > pr.yMax) continue; // 可視領域外
             // Among cameras that render the target's layer and see the point, the highest depth
             // wins, matching the one drawn on top.
             if (cam.depth > bestDepth)
