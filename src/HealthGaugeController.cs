@@ -143,6 +143,15 @@ public class HealthGaugeController : MonoBehaviour
         Lean.Touch.LeanTouch.OnFingerUpdate -= HandleFingerUpdate;
     }
 
+    private void OnDestroy()
+    {
+        // The glow material copy belongs to this gauge and is released with it.
+        if (_glowMaterialInstance != null)
+        {
+            Destroy(_glowMaterialInstance);
+        }
+    }
+
     public void SetHealth(float value)
     {
         if (health == null)
