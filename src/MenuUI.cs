@@ -258,8 +258,6 @@ public class MenuUI : MonoBehaviour
         // it, so a slide it starts in turn interrupts this one; every caller's callback fires
         // exactly once.
         System.Action previous = pendingSlideCallback;
-        pendingSlideCallback = null;
-
         pendingSlideCallback = onCompleted;
 
         slideTweener = drawerPanel.DOAnchorPos(target, slideDuration).SetEase(Ease.OutQuad)
