@@ -136,8 +136,7 @@ namespace UnityEngine
                 if (!co.owner || !co.owner.gameObject.activeInHierarchy) { co.done = true; return; }
                 switch (co.waitingFor)
                 {
-                    case WaitForSeconds w when Time.time < w.until: return;
-                    case WaitForSecondsRealtime r when Time.unscaledTime < r.until: return;
+                    case WaitForSeconds w when w.Now < w.until: return;
                     case Coroutine inner when !inner.done: return;
                     case int frame when Time.frameCount <= frame: return;
                 }
@@ -150,8 +149,7 @@ namespace UnityEngine
                 switch (top.Current)
                 {
                     case null: co.waitingFor = Time.frameCount; return;
-                    case WaitForSeconds w: w.until = Time.time + w.seconds; co.waitingFor = w; break;
-                    case WaitForSecondsRealtime r: r.until = Time.unscaledTime + r.seconds; co.waitingFor = r; break;
+                    case WaitForSeconds w: w.until = w.Now + w.seconds; co.waitingFor = w; break;
                     case Coroutine inner: co.waitingFor = inner; break;
                     case IEnumerator nested: co.stack.Push(nested); break;
                     default: co.waitingFor = Time.frameCount; return;

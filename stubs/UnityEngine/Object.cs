@@ -224,19 +224,20 @@ namespace UnityEngine
         internal bool done;
     }
 
-    public sealed class WaitForSeconds
+    public class WaitForSeconds
     {
         internal readonly float seconds;
         internal float until = float.NaN;
         public WaitForSeconds(float seconds) { this.seconds = seconds; }
+        /// <summary>The clock the wait is measured on: scaled time.</summary>
+        internal virtual float Now => Time.time;
     }
 
     /// <summary>Like WaitForSeconds, in unscaled time.</summary>
-    public sealed class WaitForSecondsRealtime
+    public sealed class WaitForSecondsRealtime : WaitForSeconds
     {
-        internal readonly float seconds;
-        internal float until = float.NaN;
-        public WaitForSecondsRealtime(float time) { seconds = time; }
+        public WaitForSecondsRealtime(float time) : base(time) { }
+        internal override float Now => Time.unscaledTime;
     }
 
     public class MonoBehaviour : Behaviour
