@@ -4,7 +4,6 @@ using Live2D.Cubism.Core;
 using Live2D.Cubism.Framework.LookAt;
 using Live2D.Cubism.Framework.Raycasting;
 using UnityEngine;
-using UnityEngine.Serialization;
 
 /// <summary>
 /// 画面ドラッグ開始位置に基づいて LookAt パラメータのドラッグ量を動かす。
@@ -55,7 +54,7 @@ public class DragScreenToParam : MonoBehaviour, ICubismLookTarget, IDragDeltaPro
     private Dictionary<CubismLookParameter, float> targetFactors;
     private Dictionary<CubismLookParameter, float> factorVelocities;
 
-    private int activeFingerIndex = int.MinValue;
+    private int activeFingerIndex = NoActiveFingerIndex;
  // モデルの連続パラメータ上書き制御
  private string overrideSourceDrawableName = null;
  private LastParameterOverrider.ParameterOverrideEntry[] activeOverrideEntries = null;
@@ -524,7 +523,7 @@ public class DragScreenToParam : MonoBehaviour, ICubismLookTarget, IDragDeltaPro
 
         // Fallback for a tracked finger that has vanished without an Up event being seen, so drag
         // state never stays stuck.
-        if (activeFingerIndex != int.MinValue)
+        if (activeFingerIndex != NoActiveFingerIndex)
         {
             EndDragTracking();
         }
@@ -532,7 +531,7 @@ public class DragScreenToParam : MonoBehaviour, ICubismLookTarget, IDragDeltaPro
 
     private void EndDragTracking()
     {
-        activeFingerIndex = int.MinValue;
+        activeFingerIndex = NoActiveFingerIndex;
         isDragAllowed = false;
         DragDeltaXPixels = 0f;
         DragDeltaYPixels = 0f;
@@ -600,7 +599,7 @@ public class DragScreenToParam : MonoBehaviour, ICubismLookTarget, IDragDeltaPro
     {
         selected = null;
 
-        if (activeFingerIndex == int.MinValue)
+        if (activeFingerIndex == NoActiveFingerIndex)
         {
             return false;
         }
@@ -638,7 +637,7 @@ public class DragScreenToParam : MonoBehaviour, ICubismLookTarget, IDragDeltaPro
 
     private bool TryGetActiveLeanFingerUp()
     {
-        if (activeFingerIndex == int.MinValue)
+        if (activeFingerIndex == NoActiveFingerIndex)
         {
             return false;
         }
@@ -1503,7 +1502,7 @@ public class DragScreenToParam : MonoBehaviour, ICubismLookTarget, IDragDeltaPro
         centerReady = false;
         isDragging = false;
         isDragAllowed = false;
-        activeFingerIndex = int.MinValue;
+        activeFingerIndex = NoActiveFingerIndex;
         activeDrawableName = null;
         if (dragAudioPlayer != null)
         {
