@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Live2D.Cubism.Core;
 using UnityEngine;
-using UnityEngine.UI;
 
 /// <summary>
 /// Resolves configured target parts from the model registry, caches their vertex arrays and

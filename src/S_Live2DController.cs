@@ -5,8 +5,6 @@ using Live2D.Cubism.Framework;
 using Live2D.Cubism.Framework.LookAt;
 using Live2D.Cubism.Framework.MouthMovement;
 using Live2D.Cubism.Framework.Raycasting;
-using Live2D.Cubism.Framework.MotionFade;
-using TMPro;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;

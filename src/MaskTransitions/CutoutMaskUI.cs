@@ -20,7 +20,7 @@ namespace MaskTransitions
                     // A per-instance copy, made once and cached, so the stencil change does not
                     // touch the shared material. It is released in OnDestroy.
                     cachedMaterial = new Material(base.materialForRendering);
-                    cachedMaterial.SetInt("_StencilComp", (int)UnityEngine.Rendering.CompareFunction.NotEqual);
+                    cachedMaterial.SetInt("_StencilComp", (int)CompareFunction.NotEqual);
                 }
                 return cachedMaterial;
             }

@@ -253,12 +253,6 @@ namespace Live2D.Cubism.Framework.MotionFade
     }
 }
 
-namespace Live2D.Cubism.Framework.Motion
-{
-    /// <summary>Present so that the scripts' using of this namespace resolves; nothing in src calls it.</summary>
-    public class CubismMotionController : MonoBehaviour { }
-}
-
 namespace Live2D.Cubism.Framework.Expression
 {
     [Serializable]

@@ -1,14 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using UnityEngine;
 using Live2D.Cubism.Core;
-using Live2D.Cubism.Framework;
-using Live2D.Cubism.Framework.LookAt;
 using Live2D.Cubism.Framework.MotionFade;
-using Live2D.Cubism.Framework.Motion;
-using Live2D.Cubism.Framework.Expression;
-using System.Linq;
 
 namespace Live2D.Cubism.Framework.Expression
 {
