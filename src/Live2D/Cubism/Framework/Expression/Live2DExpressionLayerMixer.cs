@@ -12,8 +12,7 @@ namespace Live2D.Cubism.Framework.Expression
     /// value-update blend. It runs from CubismUpdateController when one is on this object,
     /// otherwise from its own LateUpdate.
     /// </summary>
-    public class
-        Live2DExpressionLayerMixer : MonoBehaviour, ICubismUpdatable
+    public class Live2DExpressionLayerMixer : MonoBehaviour, ICubismUpdatable
     {
         #region Exp3 Setting Serialization Class
         [Serializable]
@@ -484,8 +483,7 @@ namespace Live2D.Cubism.Framework.Expression
                 var currentParameterValue = _expressionParameterValues[i];
                 if (currentParameterValue.Parameter == null) continue;
 
-                var value = currentParameterValue.Parameter.Value;
-                var overwriteValue = value;
+                var overwriteValue = currentParameterValue.Parameter.Value;
 
                 var expressionSources = playingExpression.Destinations;
                 var expressionParameterIndex = -1;
@@ -542,7 +540,7 @@ namespace Live2D.Cubism.Framework.Expression
                 {
                     case CubismParameterBlendMode.Additive:
                         sourceAdditiveValue = targetValue;
-                        sourceMultiplyValue = 1.0f;
+                        sourceMultiplyValue = DefaultMultiplyValue;
                         sourceOverwriteValue = overwriteValue;
                         break;
                     case CubismParameterBlendMode.Multiply:
@@ -552,7 +550,7 @@ namespace Live2D.Cubism.Framework.Expression
                         break;
                     case CubismParameterBlendMode.Override:
                         sourceAdditiveValue = DefaultAdditiveValue;
-                        sourceMultiplyValue = 1.0f;
+                        sourceMultiplyValue = DefaultMultiplyValue;
                         sourceOverwriteValue = targetValue;
                         break;
                     default:
