@@ -208,35 +208,35 @@ public class PulseUI : MonoBehaviour
         // At 1.5 Hz a cycle is 0.667 s: each beat expands 0.06 s and releases 0.08 s, with a 0.033
         // s gap between beats and 0.353 s of rest.
         float cycleDuration = 1f / Mathf.Max(0.01f, frequency);
-        float firstExpandDuration = cycleDuration * 0.09f;
-        float firstReleaseDuration = cycleDuration * 0.12f;
-        float recoveryGapDuration = cycleDuration * 0.05f;
+        float expandDuration = cycleDuration * 0.09f;
+        float releaseDuration = cycleDuration * 0.12f;
+        float beatGapDuration = cycleDuration * 0.05f;
         // The beats and gap take 47% of the cycle, so the rest gap is always positive; the clamp
         // only guards against zero.
-        float firstToSecondGapDuration = Mathf.Max(
+        float restDuration = Mathf.Max(
             0f,
-            cycleDuration - ((firstExpandDuration + firstReleaseDuration) * 2f + recoveryGapDuration));
+            cycleDuration - ((expandDuration + releaseDuration) * 2f + beatGapDuration));
 
         _pulseSequence = DOTween.Sequence();
         _pulseSequence.Append(
-            transform.DOScale(_baseScale * firstScale, firstExpandDuration)
+            transform.DOScale(_baseScale * firstScale, expandDuration)
                 .SetEase(Ease.OutQuad));
         _pulseSequence.Append(
-            transform.DOScale(_baseScale, firstReleaseDuration)
+            transform.DOScale(_baseScale, releaseDuration)
                 .SetEase(Ease.InQuad));
-        if (recoveryGapDuration > 0f)
+        if (beatGapDuration > 0f)
         {
-            _pulseSequence.AppendInterval(recoveryGapDuration);
+            _pulseSequence.AppendInterval(beatGapDuration);
         }
         _pulseSequence.Append(
-            transform.DOScale(_baseScale * secondScale, firstExpandDuration)
+            transform.DOScale(_baseScale * secondScale, expandDuration)
                 .SetEase(Ease.OutQuad));
         _pulseSequence.Append(
-            transform.DOScale(_baseScale, firstReleaseDuration)
+            transform.DOScale(_baseScale, releaseDuration)
                 .SetEase(Ease.InQuad));
-        if (firstToSecondGapDuration > 0f)
+        if (restDuration > 0f)
         {
-            _pulseSequence.AppendInterval(firstToSecondGapDuration);
+            _pulseSequence.AppendInterval(restDuration);
         }
         _pulseSequence.SetLoops(-1, LoopType.Restart);
     }
