@@ -139,10 +139,10 @@ public class ChangeModelButton : MonoBehaviour
             AudioDragPlayer.SetSuspended(true);
 
             // WipeController の PlayExpand に委譲
-            var step1 = wipeController.PlayExpand();
-            if (step1 != null)
+            var expandTween = wipeController.PlayExpand();
+            if (expandTween != null)
             {
-                step1.OnComplete(() => SwitchModel());
+                expandTween.OnComplete(() => SwitchModel());
             }
             else
             {
@@ -467,19 +467,19 @@ public class ChangeModelButton : MonoBehaviour
             if (wipeController != null)
             {
                 // WipeController の PlayShrink に委譲
-                var step2 = wipeController.PlayShrink(0f);
-                if (step2 != null)
+                var shrinkTween = wipeController.PlayShrink(0f);
+                if (shrinkTween != null)
                 {
-                    step2.OnComplete(() =>
+                    shrinkTween.OnComplete(() =>
                     {
                         EndSwitch();
-                        HandleWipeFinished(); // 演出No2終了後に円形マスクを再生
+                        HandleWipeFinished(); // ワイプ縮小の終了後に円形マスクを再生
                     });
                 }
                 else
                 {
                     EndSwitch();
-                    HandleWipeFinished(); // 演出No2終了後に円形マスクを再生
+                    HandleWipeFinished(); // ワイプ縮小の終了後に円形マスクを再生
                 }
             }
             else
@@ -502,7 +502,7 @@ public class ChangeModelButton : MonoBehaviour
 
     private void HandleWipeFinished()
     {
-        // 演出No3はワイプ演出No2の後に必ず実行する。
+        // 円形マスク演出はワイプ縮小の後に必ず実行する。
         if (circleOverlay == null) return;
         // Two frames give the new model time to show before the circle position is measured.
         StartCoroutine(PlayOverlayAfterFrames(2));
