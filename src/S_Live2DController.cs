@@ -791,9 +791,8 @@ public class S_Live2DController : MonoBehaviour
                 continue;
             }
 
-            Transform found = null;
             // 1) try fast exact transform name lookups
-            found = drawablesRoot.Find(targetName);
+            Transform found = drawablesRoot.Find(targetName);
             if (found == null)
             {
                 found = FindDeepChildByName(drawablesRoot, targetName);
@@ -845,7 +844,7 @@ public class S_Live2DController : MonoBehaviour
             {
                 // debug: log candidates under drawablesRoot
                 var drawables = drawablesRoot.GetComponentsInChildren<CubismDrawable>(true);
-                var sb = new System.Text.StringBuilder();
+                var sb = new StringBuilder();
                 for (int d = 0; d < drawables.Length && d < 50; d++)
                 {
                     if (d > 0) sb.Append(", ");
@@ -867,7 +866,7 @@ public class S_Live2DController : MonoBehaviour
         try
         {
             var drawablesList = drawablesRoot.GetComponentsInChildren<CubismDrawable>(true);
-            var debugSb = new System.Text.StringBuilder();
+            var debugSb = new StringBuilder();
             for (int d = 0; d < drawablesList.Length; d++)
             {
                 if (d > 0) debugSb.Append(", ");
@@ -875,7 +874,7 @@ public class S_Live2DController : MonoBehaviour
                 debugSb.AppendFormat("{0}({1})", cd.gameObject.name, cd.name);
             }
 
-            var mapSb = new System.Text.StringBuilder();
+            var mapSb = new StringBuilder();
             for (int k = 0; k < entry.TargetNames.Length; k++)
             {
                 var tn = entry.TargetNames[k] ?? "(null)";
@@ -884,11 +883,11 @@ public class S_Live2DController : MonoBehaviour
                 mapSb.AppendFormat("{0} => {1}", tn, foundGo);
             }
 
-            UnityEngine.Debug.Log($"EnsureTouchDrawablesAssigned Debug: DrawablesUnderRoot=[{debugSb}] Mapping=[{mapSb}]");
+            Debug.Log($"EnsureTouchDrawablesAssigned Debug: DrawablesUnderRoot=[{debugSb}] Mapping=[{mapSb}]");
         }
         catch (System.Exception ex)
         {
-            UnityEngine.Debug.LogWarning($"EnsureTouchDrawablesAssigned: debug map log failed: {ex.Message}");
+            Debug.LogWarning($"EnsureTouchDrawablesAssigned: debug map log failed: {ex.Message}");
         }
     }
 
@@ -1050,15 +1049,15 @@ public class S_Live2DController : MonoBehaviour
             return "(null)";
         }
 
-        var sb = current.name;
+        var path = current.name;
         var parent = current.parent;
         while (parent != null)
         {
-            sb = parent.name + "/" + sb;
+            path = parent.name + "/" + path;
             parent = parent.parent;
         }
 
-        return sb;
+        return path;
     }
 
     private static Transform ResolveTouchTargetTransform(Transform drawablesRoot, CubismDrawable[] targetDrawables, int index, string targetName)
