@@ -42,11 +42,11 @@ public class GaugeUI : MonoBehaviour
     [InspectorName("退避時間")]
     [SerializeField] private float slideOutDuration = 0.35f;
     [InspectorName("退避イージング")]
-    [SerializeField] private DG.Tweening.Ease slideOutEase = DG.Tweening.Ease.InQuad;
+    [SerializeField] private Ease slideOutEase = Ease.InQuad;
     [InspectorName("復帰時間")]
     [SerializeField] private float slideInDuration = 0.35f;
     [InspectorName("復帰イージング")]
-    [SerializeField] private DG.Tweening.Ease slideInEase = DG.Tweening.Ease.OutQuad;
+    [SerializeField] private Ease slideInEase = Ease.OutQuad;
 
     [Header("自動連携")]
     [Tooltip("MAX画像がクリックされたら退避する")]
@@ -289,7 +289,7 @@ public class GaugeUI : MonoBehaviour
         // correct under scaled parents.
         Vector3 worldDelta = canvasRect.TransformVector(delta);
         RectTransform parent = _rect.parent as RectTransform;
-        Vector2 localDelta = parent != null ? (Vector2)parent.InverseTransformVector(worldDelta) : (Vector2)worldDelta;
+        Vector2 localDelta = parent != null ? parent.InverseTransformVector(worldDelta) : worldDelta;
         target = _rect.anchoredPosition + localDelta;
         return true;
     }
