@@ -6,7 +6,7 @@ using Live2D.Cubism.Framework.Physics; // Stabilizationメソッド用
 public class PhysicsStabilizer : MonoBehaviour, ICubismUpdatable
 {
     // このクラスは初動の1回だけStabilizationを実行するフラグ
-    private bool _isUpdateFirst = true;
+    private bool _isFirstUpdate = true;
 
     public bool HasUpdateController { get; set; }
 
@@ -37,13 +37,13 @@ public class PhysicsStabilizer : MonoBehaviour, ICubismUpdatable
     /// </summary>
     public void OnLateUpdate()
     {
-        if (!_isUpdateFirst)
+        if (!_isFirstUpdate)
         {
             return;
         }
 
         // The flag is cleared before the call, so the settle runs only once even if it fails.
-        _isUpdateFirst = false;
+        _isFirstUpdate = false;
 
         var physicsController = GetComponent<CubismPhysicsController>();
         if (physicsController != null)
