@@ -2,7 +2,7 @@ using Live2D.Cubism.Framework.LookAt;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 3, 16 and 17: dragging a touch part, click logging and the centre displays.</summary>
+/// <summary>Dragging a touch part, click logging and the centre displays.</summary>
 public class DragTests : SceneTest
 {
     DragScreenToParam Drag3 => scene.Circle.GetComponent<DragScreenToParam>();

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 6 to 9: the health gauge, its heartbeat and MAX click, the pulse and the gauge slide.</summary>
+/// <summary>The health gauge, its heartbeat and MAX click, the pulse and the gauge slide.</summary>
 public class GaugeTests : SceneTest
 {
     Image HeartImage => scene.Heart.GetComponent<Image>();

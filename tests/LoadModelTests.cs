@@ -7,7 +7,7 @@ using Live2D.Cubism.Framework;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Job 1: S_Live2DController loads a model by ID from the registry.</summary>
+/// <summary>S_Live2DController loads a model by ID from the registry.</summary>
 public class LoadModelTests
 {
     readonly DemoScene scene = DemoScene.Build();

@@ -2,7 +2,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 10 and 2: the menu drawer and switching models from its buttons.</summary>
+/// <summary>The menu drawer and switching models from its buttons.</summary>
 public class MenuTests : SceneTest
 {
     float DrawerX => scene.Menu.drawerPanel.anchoredPosition.x;

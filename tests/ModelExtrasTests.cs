@@ -4,7 +4,7 @@ using Live2D.Cubism.Framework.Physics;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 14, 18, 19 and 20: expression layers, visibility wait, physics settle and click warp.</summary>
+/// <summary>Expression layers, visibility wait, physics settle and click warp.</summary>
 public class ModelExtrasTests : SceneTest
 {
     GameObject Model => scene.Controller.CurrentModel;

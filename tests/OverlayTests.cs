@@ -3,7 +3,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using Xunit;
 
-/// <summary>Jobs 11, 12, 15 and 21: the circle mask, the diff-image buttons, the hover highlight and the cutout mask.</summary>
+/// <summary>The circle mask, the diff-image buttons, the hover highlight and the cutout mask.</summary>
 public class OverlayTests : SceneTest
 {
     Image MaskImage => scene.CircleMask.GetComponent<Image>();

@@ -2,7 +2,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-/// <summary>Jobs 4, 5 and 13: drag voices and effects, Lean drag sounds, motion-event sounds.</summary>
+/// <summary>Drag voices and effects, Lean drag sounds, motion-event sounds.</summary>
 public class SoundTests : SceneTest
 {
     AudioSource Voice => scene.Audio.VoiceAudioSource;
