@@ -221,11 +221,11 @@ public class CircleMaskOverlayController : MonoBehaviour
         Debug.Log($"円形くり抜き数: {count}（取得中心数: {screenCenters.Length} / 上限: {maxHoles}）");
 
         // シェーダー用配列を構築（0-max をクリア）
-        Vector4[] hole = new Vector4[maxHoles];
+        Vector4[] holeCenters = new Vector4[maxHoles];
         for (int i = 0; i < count; i++)
         {
             Vector2 p = screenCenters[i];
-            hole[i] = new Vector4(
+            holeCenters[i] = new Vector4(
                 p.x / Screen.width,
                 p.y / Screen.height,
                 0f,
@@ -235,7 +235,7 @@ public class CircleMaskOverlayController : MonoBehaviour
 
         // シェーダーへ送信
         _materialInstance.SetInt(HoleCountId, count);
-        _materialInstance.SetVectorArray(HoleCentersId, hole);
+        _materialInstance.SetVectorArray(HoleCentersId, holeCenters);
         return true;
     }
 }

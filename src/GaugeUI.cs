@@ -361,28 +361,28 @@ public class GaugeUI : MonoBehaviour
         if (direction != SlideDirection.Auto) return direction;
 
         Vector2 center = (min + max) * 0.5f;
-        Rect b = canvasRect.rect;
+        Rect canvasBounds = canvasRect.rect;
 
         SlideDirection nearest = SlideDirection.Left;
         // Ties keep the earlier candidate, so the check order Left, Right, Down, Up decides equal
         // distances. A centred panel therefore goes Left.
-        float nearestDistance = center.x - b.xMin;
+        float nearestDistance = center.x - canvasBounds.xMin;
 
-        float toRight = b.xMax - center.x;
+        float toRight = canvasBounds.xMax - center.x;
         if (toRight < nearestDistance)
         {
             nearest = SlideDirection.Right;
             nearestDistance = toRight;
         }
 
-        float toDown = center.y - b.yMin;
+        float toDown = center.y - canvasBounds.yMin;
         if (toDown < nearestDistance)
         {
             nearest = SlideDirection.Down;
             nearestDistance = toDown;
         }
 
-        float toUp = b.yMax - center.y;
+        float toUp = canvasBounds.yMax - center.y;
         if (toUp < nearestDistance)
         {
             nearest = SlideDirection.Up;
